@@ -72,7 +72,7 @@ namespace SoldeLix
                 string a0 = args[0].ToLowerInvariant();
                 if (a0 == "--help" || a0 == "-h" || a0 == "-?" || a0 == "/?")
                 {
-                    Out("SoldeLix 1.2.0 - Systeminformationen lokal anzeigen und exportieren\n" +
+                    Out("SoldeLix 1.1.1 - Systeminformationen lokal anzeigen und exportieren\n" +
                         "\nAufruf:\n" +
                         "  SoldeLix.exe                              Oberfläche starten\n" +
                         "  SoldeLix.exe --export <txt|json|html> <Datei> [--full]\n" +
@@ -81,7 +81,7 @@ namespace SoldeLix
                         "Keine Netzwerkverbindung, keine Telemetrie, keine Änderungen am System.");
                     return 0;
                 }
-                if (a0 == "--version") { Out("SoldeLix 1.2.3"); return 0; }
+                if (a0 == "--version") { Out("SoldeLix 1.1.1"); return 0; }
                 // Exit codes: 0 on success, 2 for wrong usage, 1 when collecting or saving throws.
                 if (a0 == "--export")
                 {
@@ -93,13 +93,13 @@ namespace SoldeLix
                         // so "--export json a.json x --FULL" still exports unmasked.
                         bool full = args.Skip(3).Any(x => x.ToLowerInvariant() == "--full");
                         // Per the usage text, args[1] is the format and args[2] the target file.
-                        Exporter.Save(args[2], args[1], sections, full, null, null);
+                        Exporter.Save(args[2], args[1], sections, full);
                         Out("Gespeichert: " + args[2]);
                         return 0;
                     }
                     catch (Exception ex) { Out("Fehler: " + ex.Message); return 1; }
                 }
-                Out("Unbekannte Option: " + args[0] + "\n\nSoldeLix 1.2.0 - Systeminformationen lokal anzeigen und exportieren\n" +
+                Out("Unbekannte Option: " + args[0] + "\n\nSoldeLix 1.1.1 - Systeminformationen lokal anzeigen und exportieren\n" +
                     "\nAufruf:\n" +
                     "  SoldeLix.exe                              Oberfläche starten\n" +
                     "  SoldeLix.exe --export <txt|json|html> <Datei> [--full]\n" +
