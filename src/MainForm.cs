@@ -19,11 +19,11 @@ namespace SoldeLix
         private readonly CheckBox sens = new CheckBox();
         private readonly Label status = new Label();
         private readonly ProgressBar loadBar = new ProgressBar();
-        private readonly Button btnRefresh = new Button();
-        private readonly Button btnCopy = new Button();
-        private readonly Button btnText = new Button();
-        private readonly Button btnJson = new Button();
-        private readonly Button btnHtml = new Button();
+        private readonly Button btnRefresh = new ReadableButton();
+        private readonly Button btnCopy = new ReadableButton();
+        private readonly Button btnText = new ReadableButton();
+        private readonly Button btnJson = new ReadableButton();
+        private readonly Button btnHtml = new ReadableButton();
         private readonly Button btnHelp = new Button();
         private readonly ToolTip tips = new ToolTip();
 
@@ -143,9 +143,9 @@ namespace SoldeLix
             loadBar.MarqueeAnimationSpeed = 30;
             loadBar.Visible = false;
 
-            // This hidden button exists only so that Escape, through CancelButton, closes the
-            // window.
-            var cancel = new Button { Visible = false };
+            // This button has no size, so it is never seen; it exists only so that Escape, through
+            // CancelButton, closes the window (a hidden button is not clicked).
+            var cancel = new Button { Size = Size.Empty, TabStop = false };
             cancel.Click += (s, e) => Close();
             CancelButton = cancel;
             AcceptButton = btnRefresh;
