@@ -67,5 +67,22 @@ namespace SoldeLix.Tests
             Assert.Equal("nicht verfügbar", Value(board, "Version"));
             Assert.True(board.Items.Single(i => i.Key == "Seriennummer").Sensitive);
         }
+
+        [Fact]
+        public void MaskHidesShortValuesAndKeepsTwoCharactersOfLongOnes()
+        {
+            Assert.Equal("****", Collector.Mask("ABCDEFG"));
+            Assert.Equal("****12", Collector.Mask("ABCDEFGH12"));
+            Assert.Equal("", Collector.Mask(""));
+        }
+
+        [Fact]
+        public void BytesScalesByPowersOf1024()
+        {
+            Assert.Equal("512 B", Collector.Bytes(512));
+            Assert.Equal("1,5 KB", Collector.Bytes(1536));
+            Assert.Equal("16,0 GB", Collector.Bytes(16.0 * 1024 * 1024 * 1024));
+            Assert.Equal("2048,0 PB", Collector.Bytes(2048.0 * Math.Pow(1024, 5)));
+        }
     }
 }

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
-using System.Threading;
 using SoldeLix;
 using Xunit;
 
@@ -85,29 +83,6 @@ namespace SoldeLix.Tests
             s.Add("e", " 1234 ");
             Assert.Equal(new[] { "nicht verfügbar", "nicht verfügbar", "nicht verfügbar", "nicht verfügbar", "1234" },
                 s.Items.ConvertAll(i => i.Value));
-        }
-
-        [Fact]
-        public void MaskHidesShortValuesAndKeepsTwoCharactersOfLongOnes()
-        {
-            Assert.Equal("****", Collector.Mask("ABCDEFG"));
-            Assert.Equal("****12", Collector.Mask("ABCDEFGH12"));
-            Assert.Equal("", Collector.Mask(""));
-        }
-
-        [Fact]
-        public void BytesScalesByPowersOf1024()
-        {
-            var before = Thread.CurrentThread.CurrentCulture;
-            Thread.CurrentThread.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
-            try
-            {
-                Assert.Equal("512 B", Collector.Bytes(512));
-                Assert.Equal("1,5 KB", Collector.Bytes(1536));
-                Assert.Equal("16,0 GB", Collector.Bytes(16.0 * 1024 * 1024 * 1024));
-                Assert.Equal("2048,0 PB", Collector.Bytes(2048.0 * Math.Pow(1024, 5)));
-            }
-            finally { Thread.CurrentThread.CurrentCulture = before; }
         }
     }
 }

@@ -52,8 +52,8 @@ namespace System.Management
 
     public class ManagementObjectSearcher
     {
-        // SELECT * FROM <class> with an optional WHERE <Property>=<value>, quoted or not.
-        private static readonly Regex Wql = new Regex(@"^\s*SELECT\s+\*\s+FROM\s+(\w+)(?:\s+WHERE\s+(\w+)\s*=\s*'?([^']*?)'?)?\s*$", RegexOptions.IgnoreCase);
+        // SELECT * FROM <class> with an optional WHERE <Property>=<value>.
+        private static readonly Regex Wql = new Regex(@"^SELECT \* FROM (\w+)(?: WHERE (\w+)\s*=\s*(.+))?$", RegexOptions.IgnoreCase);
         private readonly string scope;
         private readonly string query;
 
@@ -78,7 +78,7 @@ namespace System.Management
                 nsFound = true;
                 if (!string.Equals(o.ClassName, cls, StringComparison.OrdinalIgnoreCase)) continue;
                 clsFound = true;
-                if (m.Groups[2].Success && !string.Equals((string)o[m.Groups[2].Value], m.Groups[3].Value.Trim(), StringComparison.OrdinalIgnoreCase)) continue;
+                if (m.Groups[2].Success && !string.Equals((string)o[m.Groups[2].Value], m.Groups[3].Value, StringComparison.OrdinalIgnoreCase)) continue;
                 result.Add(o);
             }
             if (!nsFound) throw new ManagementException("Invalid namespace: " + scope);
@@ -100,12 +100,10 @@ namespace System.Management
                 if (line.StartsWith("[") && line.EndsWith("]"))
                 {
                     int colon = line.LastIndexOf(':');
-                    if (colon < 0) throw new ManagementException("Bad block header: " + line);
                     list.Add(new ManagementObject(line.Substring(1, colon - 1), line.Substring(colon + 1, line.Length - colon - 2)));
                     continue;
                 }
                 int eq = line.IndexOf('=');
-                if (eq < 0 || list.Count == 0) throw new ManagementException("Bad line: " + line);
                 list[list.Count - 1].Properties[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
             }
             return list;
