@@ -256,7 +256,12 @@ namespace SoldeLix
             // The tab name is remembered before the tabs are cleared, so the same section can be
             // selected again after the rebuild.
             string selectedTab = sections.SelectedTab == null ? AllName : sections.SelectedTab.Text;
+            // Mono's TabControl takes the focus whenever its selected index changes, so the focus
+            // is given back to Filter at the end. Its TabPages.Clear() also keeps the old index,
+            // and a paint with fewer tabs than that index throws, so the selection is dropped first.
+            bool filterFocused = filter.Focused;
             sections.SuspendLayout();
+            sections.SelectedIndex = -1;
             sections.TabPages.Clear();
             // Masking and the filter work on a fresh copy each time; data itself is never changed
             // here.
@@ -354,6 +359,7 @@ namespace SoldeLix
             // selection falls back to the first tab.
             if (sections.SelectedTab == null && sections.TabPages.Count > 0) sections.SelectedIndex = 0;
             sections.ResumeLayout();
+            if (filterFocused) filter.Focus();
         }
 
         // Liest die ganze Zahl direkt vor dem "%" aus, z. B. aus "89 % belegt".

@@ -86,6 +86,28 @@ namespace SoldeLix.Tests
         }
 
         [Fact]
+        public void FilterKeepsFocusWhileTabsAreRebuilt()
+        {
+            Filter.Focus();
+            WaitUntil(() => Filter.Focused);
+            Filter.Text = "x";
+            Application.DoEvents();
+            Assert.True(Filter.Focused);
+        }
+
+        [Fact]
+        public void F5FromRowOfSectionTabReloadsAndKeepsTab()
+        {
+            SelectTab("Mainboard");
+            Tree.Focus();
+            Tree.SelectedNode = Tree.Nodes[0].Nodes[0];
+            WaitUntil(() => Tree.Focused);
+            typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { new KeyEventArgs(Keys.F5) });
+            WaitUntil(() => Status.Text.StartsWith("Fertig in "));
+            Assert.Equal("Mainboard", Tabs.SelectedTab.Text);
+        }
+
+        [Fact]
         public void SensitiveCheckBoxUnmasksValuesAndChangesBanner()
         {
             Sensitive.Checked = true;
