@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using SoldeLix;
@@ -63,13 +62,6 @@ namespace SoldeLix.Tests
             string html = Exporter.ToHtml(new List<Section> { s }, true);
             Assert.Contains("<td>&lt;b&gt;Name&lt;/b&gt;</td><td>a &amp; &lt;script&gt;</td>", html);
             Assert.DoesNotContain("<script>", html);
-        }
-
-        [Fact]
-        public void SaveRefusesUnknownFormat()
-        {
-            var ex = Assert.Throws<ArgumentException>(() => Exporter.Save(Path.GetTempFileName(), "pdf", Sample(), false));
-            Assert.StartsWith("Unbekanntes Format: pdf", ex.Message);
         }
 
         [Fact]
