@@ -43,9 +43,11 @@ namespace SoldeLix
                 // The class name and filter are concatenated into WQL unescaped, so callers must
                 // pass only fixed literals here.
                 string q = "SELECT * FROM " + cls + (where != null ? " WHERE " + where : "");
-                var s = new ManagementObjectSearcher(scope, q);
-                s.Options.Timeout = TimeSpan.FromSeconds(8);
-                foreach (ManagementObject o in s.Get()) list.Add(o);
+                using (var s = new ManagementObjectSearcher(scope, q))
+                {
+                    s.Options.Timeout = TimeSpan.FromSeconds(8);
+                    using (var results = s.Get()) foreach (ManagementObject o in results) list.Add(o);
+                }
             }
             catch { /* nicht verfuegbar */ }
             return list;

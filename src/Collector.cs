@@ -65,11 +65,13 @@ namespace SoldeLix
             try
             {
                 string q = "SELECT * FROM " + cls + (where != null ? " WHERE " + where : "");
-                var s = new ManagementObjectSearcher(scope, q);
-                // Caps each query at eight seconds so that a hung WMI provider cannot block the
-                // whole collection indefinitely.
-                s.Options.Timeout = TimeSpan.FromSeconds(8);
-                foreach (ManagementObject o in s.Get()) list.Add(o);
+                using (var s = new ManagementObjectSearcher(scope, q))
+                {
+                    // Caps each query at eight seconds so that a hung WMI provider cannot block the
+                    // whole collection indefinitely.
+                    s.Options.Timeout = TimeSpan.FromSeconds(8);
+                    using (var results = s.Get()) foreach (ManagementObject o in results) list.Add(o);
+                }
             }
             catch (Exception ex) { if (!optional) Failed(cls, ex); }
             return list;

@@ -262,7 +262,10 @@ namespace SoldeLix
             bool filterFocused = filter.Focused;
             sections.SuspendLayout();
             sections.SelectedIndex = -1;
+            var oldPages = sections.TabPages.Cast<TabPage>().ToList();
             sections.TabPages.Clear();
+            // The removed pages are disposed with their trees, panels and labels.
+            foreach (var oldPage in oldPages) oldPage.Dispose();
             // Masking and the filter work on a fresh copy each time; data itself is never changed
             // here.
             var visible = Exporter.Prepare(data, sens.Checked);
@@ -379,6 +382,12 @@ namespace SoldeLix
             while (end >= 0 && (char.IsWhiteSpace(value[end]) || value[end] == ',' || value[end] == '.')) end--;
             int digitsEnd = end;
             while (end >= 0 && char.IsDigit(value[end])) end--;
+            // Of a decimal number such as "89,5 %" the whole part is read.
+            if (end > 0 && (value[end] == ',' || value[end] == '.') && char.IsDigit(value[end - 1]))
+            {
+                digitsEnd = --end;
+                while (end >= 0 && char.IsDigit(value[end])) end--;
+            }
             // True only if at least one digit was found directly before the separators.
             if (digitsEnd < end + 1) return false;
             // The invariant culture keeps parsing independent of the user's number format.

@@ -50,7 +50,13 @@ namespace System.Management
         internal ManagementObject(string ns, string cls) : base(ns, cls) { }
     }
 
-    public class ManagementObjectSearcher
+    // Holds no outside resources; Dispose is there for callers' using blocks.
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        public void Dispose() { }
+    }
+
+    public class ManagementObjectSearcher : IDisposable
     {
         // SELECT * FROM <class> with an optional WHERE <Property>=<value>.
         private static readonly Regex Wql = new Regex(@"^SELECT \* FROM (\w+)(?: WHERE (\w+)\s*=\s*(.+))?$", RegexOptions.IgnoreCase);
@@ -65,13 +71,13 @@ namespace System.Management
         /// Returns the matching instances in file order; a namespace or class that the file does
         /// not hold throws, as on a PC where that source can't be read.
         /// </summary>
-        public List<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
             Match m = Wql.Match(query);
             if (!m.Success) throw new ManagementException("Invalid query: " + query);
             string cls = m.Groups[1].Value;
             bool nsFound = false, clsFound = false;
-            var result = new List<ManagementObject>();
+            var result = new ManagementObjectCollection();
             foreach (var o in Load())
             {
                 if (!string.Equals(o.Namespace, scope, StringComparison.OrdinalIgnoreCase)) continue;
@@ -85,6 +91,8 @@ namespace System.Management
             if (!clsFound) throw new ManagementException("Invalid class: " + cls);
             return result;
         }
+
+        public void Dispose() { }
 
         private static List<ManagementObject> Load()
         {
