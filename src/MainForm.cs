@@ -29,9 +29,7 @@ namespace SoldeLix
 
         public MainForm()
         {
-            // The version in the title matches the one printed by --version and --help in Program;
-            // change all of them together.
-            Text = "SoldeLix 1.1.1";
+            Text = "SoldeLix " + Exporter.Version;
             Font = Theme.Body;
             AutoScaleMode = AutoScaleMode.Font;
             MinimumSize = new Size(760, 480);

@@ -32,7 +32,7 @@ namespace SoldeLix
                 return 0;
             }
 
-            const string help = "SoldeLix 1.1.1 - Systeminformationen lokal anzeigen und exportieren\n\n" +
+            const string help = "SoldeLix " + Exporter.Version + " - Systeminformationen lokal anzeigen und exportieren\n\n" +
                 "Aufruf:\n" +
                 "  SoldeLix.exe                              Oberfläche starten\n" +
                 "  SoldeLix.exe --export <txt|json|html> <Datei> [--full]\n" +
@@ -51,7 +51,7 @@ namespace SoldeLix
                     Out(help);
                     return 0;
                 case "--version":
-                    Out("SoldeLix 1.1.1");
+                    Out("SoldeLix " + Exporter.Version);
                     return 0;
                 case "--export":
                     // Exit codes: 0 success, 1 failure while collecting or saving, 2 wrong usage.

@@ -72,7 +72,7 @@ namespace SoldeLix
                 string a0 = args[0].ToLowerInvariant();
                 if (a0 == "--help" || a0 == "-h" || a0 == "-?" || a0 == "/?")
                 {
-                    Out("SoldeLix 1.1.1 - Systeminformationen lokal anzeigen und exportieren\n" +
+                    Out("SoldeLix " + Exporter.Version + " - Systeminformationen lokal anzeigen und exportieren\n" +
                         "\nAufruf:\n" +
                         "  SoldeLix.exe                              Oberfläche starten\n" +
                         "  SoldeLix.exe --export <txt|json|html> <Datei> [--full]\n" +
@@ -81,7 +81,7 @@ namespace SoldeLix
                         "Keine Netzwerkverbindung, keine Telemetrie, keine Änderungen am System.");
                     return 0;
                 }
-                if (a0 == "--version") { Out("SoldeLix 1.1.1"); return 0; }
+                if (a0 == "--version") { Out("SoldeLix " + Exporter.Version); return 0; }
                 // Exit codes: 0 on success, 2 for wrong usage, 1 when collecting or saving throws.
                 if (a0 == "--export")
                 {
@@ -99,7 +99,7 @@ namespace SoldeLix
                     }
                     catch (Exception ex) { Out("Fehler: " + ex.Message); return 1; }
                 }
-                Out("Unbekannte Option: " + args[0] + "\n\nSoldeLix 1.1.1 - Systeminformationen lokal anzeigen und exportieren\n" +
+                Out("Unbekannte Option: " + args[0] + "\n\nSoldeLix " + Exporter.Version + " - Systeminformationen lokal anzeigen und exportieren\n" +
                     "\nAufruf:\n" +
                     "  SoldeLix.exe                              Oberfläche starten\n" +
                     "  SoldeLix.exe --export <txt|json|html> <Datei> [--full]\n" +
