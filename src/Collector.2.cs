@@ -300,9 +300,9 @@ namespace SoldeLix
                 gpu.Add(pre + "Treiberversion", P(g, "DriverVersion"));
                 gpu.Add(pre + "Treiberdatum", Dt(P(g, "DriverDate")));
                 double vram = D(P(g, "AdapterRAM"));
-                // AdapterRAM is a 32-bit field that saturates at 4294967295, so a value that high
+                // AdapterRAM is a 32-bit field that saturates at uint.MaxValue, so a value that high
                 // is flagged as possibly larger.
-                gpu.Add(pre + "Videospeicher (laut WMI)", vram > 0 ? Bytes(vram) + (vram >= 4294967295.0 ? " (WMI-Grenze 4 GB, tatsächlich evtl. mehr)" : "") : "");
+                gpu.Add(pre + "Videospeicher (laut WMI)", vram > 0 ? Bytes(vram) + (vram >= uint.MaxValue ? " (WMI-Grenze 4 GB, tatsächlich evtl. mehr)" : "") : "");
                 gpu.Add(pre + "Auflösung", P(g, "CurrentHorizontalResolution") + " x " + P(g, "CurrentVerticalResolution") + " @ " + P(g, "CurrentRefreshRate") + " Hz");
             }
             if (gi == 0) gpu.Add("Grafik", "");

@@ -328,9 +328,9 @@ namespace SoldeLix
                 gfx.Add(head + "Treiberdatum", Dt(P(v, "DriverDate")), false);
                 // AdapterRAM ist 32-Bit-begrenzt.
                 double vram = D(P(v, "AdapterRAM"));
-                // 4294967295 is the largest unsigned 32-bit value, so reaching it means the real
-                // amount may be higher and a hint is appended.
-                gfx.Add(head + "Videospeicher (laut WMI)", vram > 0 ? Bytes(vram) + (vram >= 4294967295.0 ? " (WMI-Grenze 4 GB, tatsächlich evtl. mehr)" : "") : "", false);
+                // Reaching the largest unsigned 32-bit value means the real amount may be higher,
+                // and a hint is appended.
+                gfx.Add(head + "Videospeicher (laut WMI)", vram > 0 ? Bytes(vram) + (vram >= uint.MaxValue ? " (WMI-Grenze 4 GB, tatsächlich evtl. mehr)" : "") : "", false);
                 gfx.Add(head + "Auflösung", P(v, "CurrentHorizontalResolution") + " x " + P(v, "CurrentVerticalResolution") + " @ " + P(v, "CurrentRefreshRate") + " Hz", false);
             }
             if (gn == 0) gfx.Add("Grafik", "", false);
