@@ -314,7 +314,6 @@ namespace SoldeLix
                 // item matches if its key contains "Auslastung" or its value contains "% belegt".
                 var occupancy = visible.Where(s => name == AllName || s.Name == name)
                     .SelectMany(s => s.Items)
-                    .Select(i => new { Key = i.Key, Value = i.Value })
                     .Where(i => i.Key.IndexOf("Auslastung", StringComparison.OrdinalIgnoreCase) >= 0 || i.Value.IndexOf("% belegt", StringComparison.OrdinalIgnoreCase) >= 0)
                     .Take(4)
                     .ToList();
